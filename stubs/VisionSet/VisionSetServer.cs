@@ -137,7 +137,7 @@ namespace VisionSet
         private async Task Do(String id, String action, JsonNode ticks)
         {
             var kind = this._items.FirstOrDefault(i => i?["id"]?.ToString() == id)?["kind"]?.ToString();
-            JsonObject changed;
+            JsonObject state;
             lock (this._values)
             {
                 var value = this._values[id ?? ""];
@@ -160,12 +160,12 @@ namespace VisionSet
                         return;
                 }
                 this._values[id] = value;
-                changed = new JsonObject { [id] = value.DeepClone() };
+                state = new JsonObject { ["type"] = "state", ["values"] = new JsonObject { [id] = value.DeepClone() } };
             }
 
             WebSocket[] clients;
             lock (this._clients) clients = this._clients.ToArray();
-            foreach (var client in clients) await this.Send(client, new JsonObject { ["type"] = "state", ["values"] = changed.DeepClone() });
+            foreach (var client in clients) await this.Send(client, state);
         }
 
         // one send at a time on the sockets

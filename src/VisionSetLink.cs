@@ -292,7 +292,7 @@ namespace Loupedeck.VisionSetPlugin
                 if (catalog.Count == this._catalog.Count && catalog.All(p =>
                 {
                     return this._catalog.TryGetValue(p.Key, out var c) && c.Title == p.Value.Title
-                        && c.Group == p.Value.Group && c.Kind == p.Value.Kind;
+                        && c.Group == p.Value.Group && c.Kind == p.Value.Kind && c.Hold == p.Value.Hold;
                 }))
                 {
                     return false;

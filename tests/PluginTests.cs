@@ -7,6 +7,7 @@ namespace Loupedeck.VisionSetPlugin.Tests
     using System.IO;
     using System.Linq;
     using System.Text.Json;
+    using System.Text.Json.Nodes;
     using System.Threading;
     using VisionSet;
     using Xunit;
@@ -147,6 +148,21 @@ namespace Loupedeck.VisionSetPlugin.Tests
             Assert.Equal(new[] { "page.next", "live.record", "guides.grid" }, this._command.Parameters.Select(p => p.Name));
             Assert.Equal(new[] { "grade.exposure", "look.mix" }, this._adjustment.Parameters.Select(p => p.Name));
             Assert.Equal(5, JsonDocument.Parse(File.ReadAllText(this.CacheFile)).RootElement.GetArrayLength());
+        }
+
+        [Fact]
+        public void CatalogThatDiffersOnlyInHoldIsStoredAndCached()
+        {
+            var shipped = JsonNode.Parse(File.ReadAllText("catalog.json"));
+            this.Cache(shipped["items"].ToJsonString());
+            shipped["items"][0]["hold"] = true;
+            this._server = new VisionSetServer(shipped.ToJsonString());
+            this._server.Start();
+
+            this.LoadAll();
+
+            Until(() => File.ReadAllText(this.CacheFile).Contains("\"hold\":true"));
+            Assert.True(this._plugin.Link.Item("page.next").Hold);
         }
 
         [Fact]

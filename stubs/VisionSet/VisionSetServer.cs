@@ -58,7 +58,9 @@ namespace VisionSet
         /// <summary>Stops listening and drops every client, as the application does when it quits.</summary>
         public void Stop()
         {
-            this._listener.Close();
+            // Closing may find the connection of a client that left already disposed, after it
+            // stopped listening.
+            try { this._listener.Close(); } catch (ObjectDisposedException) { }
             lock (this._clients) foreach (var client in this._clients) client.Abort();
         }
 

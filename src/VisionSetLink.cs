@@ -339,12 +339,14 @@ namespace Loupedeck.VisionSetPlugin
             var socket = this._socket;
             if (socket == null || socket.State != WebSocketState.Open) return;
 
-            // Serialized on the caller's thread; the send runs on the thread pool, so callers
-            // never wait on the network, and its errors are swallowed.
+            // Serialized and queued for its turn on the caller's thread, so sends keep the order of
+            // the calls; the send runs on the thread pool, so callers never wait on the network,
+            // and its errors are swallowed.
             var data = JsonSerializer.SerializeToUtf8Bytes(message);
+            var turn = this._sendLock.WaitAsync();
             Task.Run(async () =>
             {
-                await this._sendLock.WaitAsync().ConfigureAwait(false);
+                await turn.ConfigureAwait(false);
                 try { await socket.SendAsync(new ArraySegment<Byte>(data), WebSocketMessageType.Text, true, this._stop.Token).ConfigureAwait(false); }
                 catch (Exception) { }
                 finally { this._sendLock.Release(); }

@@ -45,10 +45,10 @@ namespace Loupedeck.VisionSetPlugin.Tests
             File.WriteAllText(this.CacheFile, items);
         }
 
-        /// <summary>VisionSet's stand-in on its shipped catalog, then the plug-in and its actions.</summary>
-        private void StartWithVisionSet()
+        /// <summary>VisionSet's stand-in on a catalog file's text, by default its shipped one, then the plug-in and its actions.</summary>
+        private void StartWithVisionSet(String catalog = null)
         {
-            this._server = new VisionSetServer(File.ReadAllText("catalog.json"));
+            this._server = new VisionSetServer(catalog ?? File.ReadAllText("catalog.json"));
             this._server.Start();
             this.LoadAll();
         }
@@ -156,10 +156,8 @@ namespace Loupedeck.VisionSetPlugin.Tests
             var shipped = JsonNode.Parse(File.ReadAllText("catalog.json"));
             this.Cache(shipped["items"].ToJsonString());
             shipped["items"][0]["hold"] = true;
-            this._server = new VisionSetServer(shipped.ToJsonString());
-            this._server.Start();
 
-            this.LoadAll();
+            this.StartWithVisionSet(shipped.ToJsonString());
 
             Until(() => File.ReadAllText(this.CacheFile).Contains("\"hold\":true"));
             Assert.True(this._plugin.Link.Item("page.next").Hold);

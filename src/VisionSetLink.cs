@@ -280,7 +280,7 @@ namespace Loupedeck.VisionSetPlugin
                     Group = Text("group"),
                     Title = Text("title"),
                     Kind = Text("kind"),
-                    Hold = element.TryGetProperty("hold", out var h) && h.ValueKind == JsonValueKind.True,
+                    Hold = element.TryGetProperty("hold", out var hold) && hold.ValueKind == JsonValueKind.True,
                 };
                 // Items without an id are dropped, and a repeated id keeps its last entry.
                 if (item.Id.Length > 0) catalog[item.Id] = item;

@@ -290,10 +290,8 @@ namespace Loupedeck.VisionSetPlugin
             {
                 // VisionSet sends the catalog each time it listens, on the new connection alone
                 if (catalog.Count == this._catalog.Count && catalog.All(p =>
-                {
-                    return this._catalog.TryGetValue(p.Key, out var c) && c.Title == p.Value.Title
-                        && c.Group == p.Value.Group && c.Kind == p.Value.Kind && c.Hold == p.Value.Hold;
-                }))
+                    this._catalog.TryGetValue(p.Key, out var c) && c.Title == p.Value.Title
+                        && c.Group == p.Value.Group && c.Kind == p.Value.Kind && c.Hold == p.Value.Hold))
                 {
                     return false;
                 }
